@@ -5,6 +5,8 @@ using UnityEngine;
 
 namespace PagesOfThePeak
 {
+    public enum SlenderContactOutcome { KnockoutOnly, AlwaysKill, FirstKnockoutThenKill }
+
     [Serializable]
     public class Page { public int id, segment; public Vector3 position; public bool used; }
 

@@ -290,7 +290,7 @@ public sealed class Plugin : BaseUnityPlugin, IOnEventCallback
                 PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [RoomStateKey] = null });
         }
 
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
         world?.Dispose();
         flashlight?.Dispose();
         flashlight = null;
