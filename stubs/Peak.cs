@@ -159,7 +159,7 @@ public class Scoutmaster : MonoBehaviour
     Character Nearest() => Character.AllCharacters.Where(c => c && !c.isScoutmaster && !c.data.dead)
         .OrderBy(c => Vector3.Distance(c.Center, character.Center)).FirstOrDefault();
 
-    // Stock AI: walks at the nearest player.
+    // Stock AI: walks at the nearest player, sprinting while far.
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()
     {
@@ -167,17 +167,20 @@ public class Scoutmaster : MonoBehaviour
         Character target = Nearest();
         if (!target) return;
         LookAt(target.Center);
-        if (Vector3.Distance(target.Center, character.Center) > 1.5f) WalkTowards(target.Center, 1f);
+        float distance = Vector3.Distance(target.Center, character.Center);
+        if (distance > 1.5f) WalkTowards(target.Center, 1f);
+        character.input.sprintIsPressed = distance > 15f;
         AccessCharacter("RecalculateLookDirections");
         AccessCharacter("CalculateWorldMovementDir");
     }
 
-    // Stock AI: sprints while far from the nearest player.
+    // Stock AI: a Scoutmaster left far behind reappears 10 m from the nearest player.
     [MethodImpl(MethodImplOptions.NoInlining)]
     void FixedUpdate()
     {
         Character target = Nearest();
-        character.input.sprintIsPressed = target && Vector3.Distance(target.Center, character.Center) > 15f;
+        Vector3 away = target ? character.transform.position - target.transform.position : Vector3.zero;
+        if (away.magnitude > 40f) character.transform.position = target.transform.position + new Vector3(away.x, 0f, away.z).normalized * 10f;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

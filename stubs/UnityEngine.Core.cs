@@ -74,7 +74,7 @@ namespace UnityEngine
         internal static IEnumerable<GameObject> Live => All.Where(g => !g.isPrefab).ToArray();
         internal readonly List<Component> components = new List<Component>();
         internal bool isPrefab;
-        bool active = true;
+        bool active = true, dying;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -147,6 +147,8 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
+            if (dying) return;
+            dying = true;
             foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyNow();
             foreach (Component c in Enumerable.Reverse(components.ToArray())) c.Remove();
             destroyed = true;
@@ -262,11 +264,12 @@ namespace UnityEngine
             b.awoken = b.started = false;
             return b;
         }
+        // OnDestroy runs while the object still compares as alive, as in Unity.
         internal override void Remove()
         {
             bool live = awoken && !destroyed;
-            destroyed = true;
             if (live) Engine.Call(this, "OnDestroy");
+            destroyed = true;
         }
     }
 
