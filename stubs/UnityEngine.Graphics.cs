@@ -202,9 +202,18 @@ namespace UnityEngine
             lines.Add(string.Format(CultureInfo.InvariantCulture, "[texture {0}x{1} over {2}x{3} opacity {4:0.000}]", image.width, image.height, position.width, position.height, color.a));
     }
 
+    // Unity's rules: public fields; a null string is written as ""; keys missing from the text keep
+    // the field's initial value.
     public static class JsonUtility
     {
-        static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true };
+        sealed class NullAsEmpty : System.Text.Json.Serialization.JsonConverter<string>
+        {
+            public override bool HandleNull => true;
+            public override string Read(ref Utf8JsonReader reader, Type type, JsonSerializerOptions o) => reader.GetString();
+            public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions o) => writer.WriteStringValue(value ?? "");
+        }
+
+        static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true, Converters = { new NullAsEmpty() } };
         public static string ToJson(object obj) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), options);
         public static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json, options);
     }
