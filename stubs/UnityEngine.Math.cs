@@ -210,9 +210,13 @@ namespace UnityEngine
     {
         internal Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
-        public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
+        // Counts every change to any transform, so that derived world values can be cached.
+        internal static int changes;
+        Vector3 pos, scale = Vector3.one;
+        Quaternion rot = Quaternion.identity;
+        public Vector3 localPosition { get => pos; set { pos = value; changes++; } }
+        public Quaternion localRotation { get => rot; set { rot = value; changes++; } }
+        public Vector3 localScale { get => scale; set { scale = value; changes++; } }
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public int childCount => children.Count;
@@ -247,6 +251,7 @@ namespace UnityEngine
             Quaternion r = rotation;
             parentTransform?.children.Remove(this);
             parentTransform = newParent;
+            changes++;
             newParent?.children.Add(this);
             if (newParent != null && newParent.gameObject.isPrefab) MarkPrefab(gameObject);
             if (!worldPositionStays) return;

@@ -27,9 +27,19 @@ namespace UnityEngine
 
     public sealed class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-        public override Bounds bounds => Physics.WorldBounds(transform, new Bounds(center, size));
+        Vector3 boxCenter, boxSize = Vector3.one;
+        Bounds world;
+        int worldAt = -1;
+        public Vector3 center { get => boxCenter; set { boxCenter = value; worldAt = -1; } }
+        public Vector3 size { get => boxSize; set { boxSize = value; worldAt = -1; } }
+        public override Bounds bounds
+        {
+            get
+            {
+                if (worldAt != Transform.changes) (world, worldAt) = (Physics.WorldBounds(transform, new Bounds(boxCenter, boxSize)), Transform.changes);
+                return world;
+            }
+        }
     }
 
     public sealed class Rigidbody : Component
