@@ -57,15 +57,11 @@ namespace Photon.Realtime
         public int ActorNumber { get; }
         public string NickName { get; set; }
         public Hashtable CustomProperties { get; } = new Hashtable();
-        public bool IsLocal => Photon.Pun.PhotonNetwork.LocalPlayer == this;
         public bool SetCustomProperties(Hashtable changes) { Properties.Merge(CustomProperties, changes); return true; }
-        public override string ToString() => "#" + ActorNumber + " '" + NickName + "'";
     }
 
     public sealed class Room
     {
-        public Room(string name) { Name = name; }
-        public string Name { get; }
         public Hashtable CustomProperties { get; } = new Hashtable();
         public bool SetCustomProperties(Hashtable changes) { Properties.Merge(CustomProperties, changes); return true; }
     }
@@ -150,7 +146,7 @@ namespace Photon.Pun
         // Host side: this client joins a room as the given actor; the first one in is the master.
         public static void JoinRoom(string roomName, string nickName, int actorNumber = 1)
         {
-            CurrentRoom = new Room(roomName);
+            CurrentRoom = new Room();
             LocalPlayer = new Player(actorNumber, nickName);
             players.Clear();
             players.Add(LocalPlayer);
@@ -169,12 +165,6 @@ namespace Photon.Pun
             var p = new Player(actorNumber, nickName);
             players.Add(p);
             return p;
-        }
-
-        public static void RemovePlayer(Player p)
-        {
-            players.Remove(p);
-            if (MasterClient == p) MasterClient = players.OrderBy(x => x.ActorNumber).FirstOrDefault();
         }
 
         public static void SetMaster(Player p) { MasterClient = p; }

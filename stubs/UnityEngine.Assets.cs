@@ -46,7 +46,6 @@ namespace UnityEngine
         public float length { get; private set; }
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, length = lengthSamples / (float)frequency };
-        public bool SetData(float[] data, int offsetSamples) => true;
     }
 
     public sealed class AudioSource : Behaviour

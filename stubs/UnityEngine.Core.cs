@@ -30,7 +30,6 @@ namespace UnityEngine
 
         internal virtual void DestroyNow() { destroyed = true; }
         public static void Destroy(Object o) { if (o) o.DestroyNow(); }
-        public static void DestroyImmediate(Object o) => Destroy(o);
 
         public static T Instantiate<T>(T original) where T : Object
         {
@@ -344,13 +343,13 @@ namespace UnityEngine
             Time.time += FrameSeconds;
             Time.unscaledTime += FrameSeconds;
             InputSystem.Keyboard.current.BeginFrame();
+            Each(b => { if (!b.started) { b.started = true; Call(b, "Start"); } });
             for (fixedDebt += FrameSeconds; fixedDebt >= Time.fixedDeltaTime; fixedDebt -= Time.fixedDeltaTime)
             {
                 Time.deltaTime = Time.fixedDeltaTime;
                 Each(b => Call(b, "FixedUpdate"));
                 Time.deltaTime = FrameSeconds;
             }
-            Each(b => { if (!b.started) { b.started = true; Call(b, "Start"); } });
             Each(b => Call(b, "Update"));
             Each(b => { for (int i = 0; i < b.routines.Count; i++) if (Time.time >= b.routines[i].until) Advance(b, i--); });
             Each(b => Call(b, "LateUpdate"));

@@ -110,6 +110,7 @@ namespace PagesOfThePeak.Tests
         public void Dispose()
         {
             if (Manager) Unload();
+            Assert.Empty(Engine.Errors);
             BepInEx.Logging.Logger.Listener = Console.WriteLine;
             PhotonNetwork.Reset();
             Engine.Reset();
