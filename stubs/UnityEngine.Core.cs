@@ -249,7 +249,7 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         internal bool awoken, started;
-        internal readonly List<(IEnumerator routine, float until)> routines = new List<(IEnumerator, float)>();
+        internal List<(IEnumerator routine, float until)> routines = new List<(IEnumerator, float)>();
         internal void EnsureAwake()
         {
             if (awoken || gameObject.isPrefab) return;
@@ -259,7 +259,7 @@ namespace UnityEngine
         internal override object Copy()
         {
             var b = (Behaviour)base.Copy();
-            typeof(Behaviour).GetField(nameof(routines), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(b, new List<(IEnumerator, float)>());
+            b.routines = new List<(IEnumerator, float)>();
             b.awoken = b.started = false;
             return b;
         }

@@ -8,22 +8,17 @@ namespace PagesOfThePeak.Tests
     // Jobs 10 to 14: Watching and Hunt events, contact, our own enemy, gaze and the drowsy effect.
     public class EncounterTests
     {
-        static void RunUntil(Game g, System.Func<bool> done, float seconds)
-        {
-            for (int i = 0; i < seconds * 60 && !done(); i++) Engine.Step();
-        }
-
         // A forced Hunt from which the enemy reaches the standing player; the contact line it logs.
         static string Catch(Game g)
         {
             int before = g.Count("Slender contact:");
             g.Press("F10");
             Assert.Equal("Hunt", g.State.phase);
-            RunUntil(g, () => g.Count("Slender contact:") > before, 30f);
+            g.RunUntil(() => g.Count("Slender contact:") > before, 30f);
             return g.Log.Last(l => l.Contains("Slender contact:"));
         }
 
-        static void ComeRound(Game g) => RunUntil(g, () => !g.Me.data.passedOut, Character.PassOutSeconds + 1f);
+        static void ComeRound(Game g) => g.RunUntil(() => !g.Me.data.passedOut, Character.PassOutSeconds + 1f);
 
         static void LookAtEnemy(Game g) => g.Look(g.Enemy.transform.position + Vector3.up * 1.25f);
 
@@ -35,20 +30,20 @@ namespace PagesOfThePeak.Tests
             g.Collect(g.Unused);
             float collected = Time.time;
 
-            RunUntil(g, () => g.Enemy, 13f);
+            g.RunUntil(() => g.Enemy, 13f);
             Assert.InRange(Time.time - collected, 6f, 12.1f);
             Assert.Contains("[Info   :Pages of the Peak] Watching event started; target actor=1 last collector=1.", g.Log);
             Assert.Equal("Watching", g.State.phase);
             Assert.InRange(Vector3.Distance(g.Enemy.transform.position, g.Me.Center), 13.9f, 28.1f);
 
             float started = Time.time;
-            RunUntil(g, () => !g.Enemy, 8f);
+            g.RunUntil(() => !g.Enemy, 8f);
             Assert.InRange(Time.time - started, 6.9f, 7.1f);
             Assert.Equal("Cooldown", g.State.phase);
 
             // One page: the cooldown lies between CooldownMinSeconds and CooldownMaxSeconds.
             float ended = Time.time;
-            RunUntil(g, () => g.Enemy, 40f);
+            g.RunUntil(() => g.Enemy, 40f);
             Assert.InRange(Time.time - ended, 20f, 36.1f);
         }
 
@@ -66,7 +61,7 @@ namespace PagesOfThePeak.Tests
             Assert.Equal(1.25f, enemy.refs.climbing.climbSpeedMod, 3);
             Assert.True(enemy.input.sprintIsPressed);
 
-            RunUntil(g, () => g.Logged("Slender contact:"), 15f);
+            g.RunUntil(() => g.Logged("Slender contact:"), 15f);
             Assert.Contains("[Info   :Pages of the Peak] Slender contact: actor 1 knocked out.", g.Log);
             Assert.True(g.Me.data.passedOut);
             Assert.Null(g.Enemy);

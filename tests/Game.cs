@@ -62,6 +62,11 @@ namespace PagesOfThePeak.Tests
 
         public void Run(float seconds) => Engine.Run(seconds);
 
+        public void RunUntil(Func<bool> done, float seconds)
+        {
+            for (int i = 0; i < seconds * 60 && !done(); i++) Engine.Step();
+        }
+
         public void Press(string key)
         {
             Keyboard.current.Press(key);

@@ -15,11 +15,6 @@ namespace PagesOfThePeak.Tests
         static float Brightness(GameObject visual) => visual.GetComponentInChildren<Renderer>().sharedMaterial.GetColor("_BaseColor").r;
         static Light Flashlight => Find("POTP_CameraFlashlight").GetComponent<Light>();
 
-        static void RunUntil(System.Func<bool> done, float seconds)
-        {
-            for (int i = 0; i < seconds * 60 && !done(); i++) Engine.Step();
-        }
-
         [Fact]
         public void TheSlenderModelReplacesTheNativeVisualAndAnimatesWithTheEnemy()
         {
@@ -48,7 +43,7 @@ namespace PagesOfThePeak.Tests
             Assert.True(audio.isPlaying);
             Assert.Equal(0.7f, audio.volume, 3);
             Assert.True(Vector3.Distance(SlenderVisual.transform.position, g.Enemy.transform.position) < 0.5f);
-            RunUntil(() => g.State.attackSerial > 0, 10f);
+            g.RunUntil(() => g.State.attackSerial > 0, 10f);
             Assert.Equal("Slender_Attack", Clip);
         }
 
