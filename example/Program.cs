@@ -21,7 +21,7 @@ Console.WriteLine("Config: " + Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cf
 Engine.Reset();
 PhotonNetwork.OfflineMode = true;
 StandInLevel.Load();
-PhotonNetwork.JoinRoom("Mountain", "You");
+PhotonNetwork.JoinRoom("You");
 PhotonNetwork.OnSent = sent => Console.WriteLine("NET sent " + Short(sent.ToString()));
 
 var manager = new GameObject("BepInEx_Manager");

@@ -77,7 +77,6 @@ namespace Photon.Pun
     // An event that this client sent to other actors, as the network carries it.
     public sealed class SentEvent
     {
-        public byte Code;
         public object Data;
         public ReceiverGroup Receivers;
         public int[] Targets;
@@ -144,7 +143,7 @@ namespace Photon.Pun
         }
 
         // Host side: this client joins a room as the given actor; the first one in is the master.
-        public static void JoinRoom(string roomName, string nickName, int actorNumber = 1)
+        public static void JoinRoom(string nickName, int actorNumber = 1)
         {
             CurrentRoom = new Room();
             LocalPlayer = new Player(actorNumber, nickName);
@@ -189,7 +188,7 @@ namespace Photon.Pun
             int[] actors = to.ToArray();
             if (actors.Any(a => a != self))
             {
-                var sent = new SentEvent { Code = code, Data = data, Receivers = options.Receivers, Targets = options.TargetActors };
+                var sent = new SentEvent { Data = data, Receivers = options.Receivers, Targets = options.TargetActors };
                 Sent.Add(sent);
                 OnSent?.Invoke(sent);
             }

@@ -144,9 +144,9 @@ namespace UnityEngine.Playables
 
     public struct PlayableGraph
     {
-        internal sealed class Data { public string name; public bool valid = true, playing; public Animations.AnimationPlayableOutput output; }
+        internal sealed class Data { public bool valid = true, playing; public Animations.AnimationPlayableOutput output; }
         internal Data data;
-        public static PlayableGraph Create(string name) => new PlayableGraph { data = new Data { name = name } };
+        public static PlayableGraph Create(string name) => new PlayableGraph { data = new Data() };
         public bool IsValid() => data != null && data.valid;
         public void SetTimeUpdateMode(DirectorUpdateMode mode) { }
         public void Play()

@@ -41,7 +41,7 @@ namespace PagesOfThePeak.Tests
             BepInEx.Logging.Logger.Listener = Log.Add;
             PhotonNetwork.OfflineMode = offline;
             StandInLevel.Load();
-            PhotonNetwork.JoinRoom("Test", "You");
+            PhotonNetwork.JoinRoom("You");
             if (load) Load();
         }
 
@@ -106,6 +106,16 @@ namespace PagesOfThePeak.Tests
             if (modded) p.SetCustomProperties(new Hashtable { ["QUASADEX.POTP.Version"] = Build });
             StandInLevel.AddCharacter(name, actor, Me.transform.position + new Vector3(3f, 0f, 0f));
             return p;
+        }
+
+        // A small block of rock between two points.
+        public static GameObject Wall(Vector3 from, Vector3 to)
+        {
+            var wall = new GameObject("Wall");
+            wall.transform.position = Vector3.Lerp(from, to, 0.5f);
+            wall.transform.localScale = Vector3.one * 0.5f;
+            wall.AddComponent<BoxCollider>();
+            return wall;
         }
 
         public Scoutmaster Enemy => UnityEngine.Object.FindObjectsByType<Scoutmaster>(FindObjectsSortMode.None).FirstOrDefault(s => Plugin.IsOurEnemy(s));

@@ -154,10 +154,7 @@ namespace PagesOfThePeak.Tests
             Assert.Equal(0.03f, Brightness(visual), 3);
 
             g.Look(page.position);
-            var wall = new GameObject("Wall");
-            wall.transform.position = Vector3.Lerp(g.Camera.transform.position, page.position, 0.5f);
-            wall.transform.localScale = Vector3.one * 0.5f;
-            wall.AddComponent<BoxCollider>();
+            Game.Wall(g.Camera.transform.position, page.position);
             g.Run(0.5f);
             Assert.Equal(0.03f, Brightness(visual), 3);
         }

@@ -14,15 +14,6 @@ namespace PagesOfThePeak.Tests
             return c.stamina - 0.5f;
         }
 
-        static GameObject Wall(Vector3 at)
-        {
-            var wall = new GameObject("Wall");
-            wall.transform.position = at;
-            wall.transform.localScale = Vector3.one * 0.5f;
-            wall.AddComponent<BoxCollider>();
-            return wall;
-        }
-
         [Fact]
         public void CurseBeginsOnlyInAClimbOutsideTheAirport()
         {
@@ -131,7 +122,7 @@ namespace PagesOfThePeak.Tests
             Assert.Equal("", Engine.ScreenText);
 
             g.StandBy(page);
-            GameObject wall = Wall(Vector3.Lerp(g.Camera.transform.position, page.position, 0.5f));
+            GameObject wall = Game.Wall(g.Camera.transform.position, page.position);
             g.Run(0.2f);
             Assert.Equal("", Engine.ScreenText);
             Object.Destroy(wall);
@@ -174,7 +165,7 @@ namespace PagesOfThePeak.Tests
             g.Look(page.position + Vector3.up * 10f);
             g.Press("F");
             g.StandBy(page);
-            Wall(Vector3.Lerp(g.Camera.transform.position, page.position, 0.5f));
+            Game.Wall(g.Camera.transform.position, page.position);
             g.Press("F");
 
             Assert.Equal(0, g.State.pages);
