@@ -152,8 +152,10 @@ namespace Photon.Pun
             MasterClient = LocalPlayer;
         }
 
+        // Leaving destroys the room's objects here, as Photon does.
         public static void LeaveRoom()
         {
+            foreach (PhotonView v in PhotonView.views.Values.Where(v => v.OwnerActorNr == 0).ToArray()) UnityEngine.Object.Destroy(v.gameObject);
             CurrentRoom = null;
             players.Clear();
             MasterClient = null;

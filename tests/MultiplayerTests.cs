@@ -213,7 +213,15 @@ namespace PagesOfThePeak.Tests
             Assert.NotNull(visual);
             Assert.True(visual.GetComponentInChildren<AudioSource>().isPlaying);
             Animator animator = visual.GetComponentInChildren<Animator>(true);
-            Assert.Equal("Slender_Idle", animator.PlayingClip.name);
+
+            // The master's updates move its enemy here; at sprint pages the model runs.
+            Transform enemy = PhotonView.Find(7).transform;
+            for (int i = 0; i < 20; i++)
+            {
+                enemy.position += new Vector3(0f, 0f, -0.1f);
+                g.Run(0f);
+            }
+            Assert.Equal("Slender_Run", animator.PlayingClip.name);
 
             s.revision = 3;
             s.attackSerial = 1;
@@ -229,13 +237,13 @@ namespace PagesOfThePeak.Tests
             Player ann = g.Join("Ann", true, 2);
             g.Run(3f);
             g.Press("F9");
+            string run = g.State.run;
             PhotonNetwork.SetMaster(ann);
+            // Ann's mod restarts the curse and publishes it over our room state.
+            PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [RoomStateKey] = StateJson(HostState(1, run: "ann")) });
             g.Run(0.1f);
             Assert.Contains("[Info   :Pages of the Peak] Host changed: curse progress restarts; PEAK match continues.", g.Log);
-            Assert.NotEqual("ann", g.State.run);
-
-            PhotonNetwork.Deliver(Code, StateJson(HostState(1, run: "ann")), 2);
-            g.Run(0.1f);
+            Assert.NotEqual(run, g.State.run);
             Assert.True(g.Plugin.IsCurseActive);
             Assert.NotNull(Find("POTP_CustomPage_1"));
             PhotonNetwork.LeaveRoom();
@@ -243,7 +251,7 @@ namespace PagesOfThePeak.Tests
             Assert.False(g.Plugin.IsCurseActive);
             Assert.Null(Find("POTP_CustomPage_1"));
         }
-    
+
         [Fact]
         public void ANewMapRestartsTheCurse()
         {
