@@ -111,20 +111,30 @@ public class Character : MonoBehaviourPun
         if (data.isClimbingAnything)
         {
             transform.position += (Vector3.up * input.movementInput.y + data.lookDirection_Right * input.movementInput.x) * ClimbSpeed * refs.climbing.climbSpeedMod * dt;
+            // Over the top: the way ahead is clear, so it stands on what it climbed.
+            if (Blocked(transform.position + Vector3.up * 0.5f, data.lookDirection_Flat)) return;
+            data.isClimbingAnything = false;
+            transform.position = Ground(transform.position + data.lookDirection_Flat);
             return;
         }
         if (move.sqrMagnitude < 1e-6f) return;
         Vector3 step = move * WalkSpeed * (refs.movement ? refs.movement.movementModifier : 1f) * (input.sprintIsPressed ? SprintFactor : 1f) * dt;
         transform.rotation = Quaternion.LookRotation(new Vector3(move.x, 0f, move.z), Vector3.up);
-        if (Blocked(transform.position + Vector3.up * 0.5f, step)) return;
-        Vector3 next = transform.position + step;
-        foreach (RaycastHit hit in Physics.RaycastAll(next + Vector3.up * 1.2f, Vector3.down, 3f, ~0, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
+        // Something taller than a step is in the way: it starts climbing it.
+        if (Blocked(transform.position + Vector3.up * 0.5f, step)) data.isClimbingAnything = true;
+        else transform.position = Ground(transform.position + step);
+    }
+
+    // The point with its height on the first surface below (characters aside).
+    static Vector3 Ground(Vector3 point)
+    {
+        foreach (RaycastHit hit in Physics.RaycastAll(point + Vector3.up * 1.2f, Vector3.down, 3f, ~0, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
         {
             if (hit.collider.GetComponentInParent<Character>()) continue;
-            next.y = hit.point.y;
+            point.y = hit.point.y;
             break;
         }
-        transform.position = next;
+        return point;
     }
 
     bool Blocked(Vector3 knee, Vector3 step) => Physics.RaycastAll(knee, step, step.magnitude + 0.3f, ~0, QueryTriggerInteraction.Ignore)

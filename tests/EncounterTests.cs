@@ -80,6 +80,36 @@ namespace PagesOfThePeak.Tests
             Assert.InRange(Vector3.Distance(g.Enemy.transform.position, g.Me.Center), 5f, 15f);
         }
 
+        // The rise per second of the Hunt's enemy while it climbs the rock that the player stands on.
+        static float ClimbRate(Game g, int pages)
+        {
+            g.State.pages = pages;
+            g.Press("F10");
+            Character enemy = g.Enemy.GetComponent<Character>();
+            g.RunUntil(() => enemy.data.isClimbingAnything, 10f);
+            float from = enemy.transform.position.y;
+            g.Run(0.3f);
+            float rate = (enemy.transform.position.y - from) / 0.3f;
+            g.Press("F11");
+            g.Run(0.1f);
+            return rate;
+        }
+
+        [Fact]
+        public void TheHuntClimbsFasterWithPages()
+        {
+            using var g = new Game();
+            var rock = new GameObject("Rock");
+            rock.transform.position = new Vector3(0f, 1.25f, -52f);
+            rock.transform.localScale = new Vector3(2f, 2.5f, 2f);
+            rock.AddComponent<BoxCollider>();
+            g.Me.transform.position = new Vector3(0f, 2.5f, -52f);
+            g.Run(3f);
+            float slow = ClimbRate(g, 0), fast = ClimbRate(g, 24);
+            Assert.Equal(Character.ClimbSpeed, slow, 1);
+            Assert.Equal(2f * Character.ClimbSpeed, fast, 1);
+        }
+
         [Theory]
         [InlineData("FirstKnockoutThenKill", " knocked out.", " KILLED.")]
         [InlineData("KnockoutOnly", " knocked out.", " knocked out.")]
