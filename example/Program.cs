@@ -25,9 +25,8 @@ PhotonNetwork.JoinRoom("You");
 PhotonNetwork.OnSent = sent => Console.WriteLine("NET sent " + sent);
 
 var manager = new GameObject("BepInEx_Manager");
-var info = new PluginInfo { Metadata = new BepInPlugin(Plugin.Guid, "Pages of the Peak", Plugin.Version) };
-Chainloader.PluginInfos[Plugin.Guid] = info;
-info.Instance = manager.AddComponent<Plugin>();
+Chainloader.PluginInfos[Plugin.Guid] = new PluginInfo { Metadata = new BepInPlugin(Plugin.Guid, "Pages of the Peak", Plugin.Version) };
+manager.AddComponent<Plugin>();
 
 string screen = "", player = "standing";
 int nextActor = 2;
@@ -62,7 +61,7 @@ while ((input = Console.ReadLine()) != null)
             StandInLevel.AddCharacter(w[1], p.ActorNumber, me.transform.position + new Vector3(2f * p.ActorNumber, 0f, 0f));
             Run(0);
             break;
-        case "master": PhotonNetwork.SetMaster(PhotonNetwork.PlayerList.First(x => x.NickName == w[1])); Run(0); break;
+        case "master": PhotonNetwork.SetMaster(Named(w[1])); Run(0); break;
         case "leave": PhotonNetwork.LeaveRoom(); Run(0); break;
         case "event": PhotonNetwork.Deliver(179, Rest(input, 2), Named(w[1]).ActorNumber); Run(0); break;
         case "prop":

@@ -25,7 +25,6 @@ namespace BepInEx
     public sealed class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public static class Paths
@@ -40,7 +39,7 @@ namespace BepInEx
         {
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true, meta);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), meta);
         }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
@@ -121,7 +120,7 @@ namespace BepInEx.Configuration
         readonly Dictionary<string, string> written = new Dictionary<string, string>();
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
             path = configPath;
             owner = ownerMetadata;

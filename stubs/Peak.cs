@@ -14,7 +14,7 @@ public class CharacterData
     public bool dead, passedOut, isClimbingAnything;
     public Transform spawnPoint;
     public Vector2 lookValues;
-    public Vector3 lookDirection = Vector3.forward, lookDirection_Flat = Vector3.forward, lookDirection_Right = Vector3.right;
+    public Vector3 lookDirection_Flat = Vector3.forward, lookDirection_Right = Vector3.right;
     public Vector3 worldMovementInput_Grounded;
     public float passedOutUntil;
 }
@@ -91,10 +91,9 @@ public class Character : MonoBehaviourPun
 
     void RecalculateLookDirections()
     {
-        float yaw = data.lookValues.x * Mathf.PI / 180f, pitch = data.lookValues.y * Mathf.PI / 180f;
+        float yaw = data.lookValues.x * Mathf.PI / 180f;
         data.lookDirection_Flat = new Vector3(Mathf.Sin(yaw), 0f, Mathf.Cos(yaw));
         data.lookDirection_Right = new Vector3(Mathf.Cos(yaw), 0f, -Mathf.Sin(yaw));
-        data.lookDirection = data.lookDirection_Flat * Mathf.Cos(pitch) + Vector3.up * Mathf.Sin(pitch);
     }
 
     void CalculateWorldMovementDir()
@@ -226,8 +225,9 @@ public class Scoutmaster : MonoBehaviour
 
 public class CharacterAfflictions : MonoBehaviour
 {
-    public enum STATUSTYPE { Injury, Hunger, Cold, Poison, Crab, Curse, Drowsy, Weight, Hot, Thorns }
-    public float[] currentStatuses = new float[10];
+    // The mod reaches Drowsy by its number, 6.
+    public enum STATUSTYPE { Injury, Drowsy = 6 }
+    public float[] currentStatuses = new float[7];
 
     public void AdjustStatus(STATUSTYPE statusType, float amount, bool fromRPC = false)
     {
@@ -271,7 +271,7 @@ public class GUIManager : MonoBehaviour
     }
 }
 
-public enum Segment { Beach, Tropics, Alpine, Caldera, TheKiln, Peak }
+public enum Segment { Beach }
 
 [Serializable]
 public class MapSegment

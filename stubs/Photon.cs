@@ -22,14 +22,13 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others, MasterClient }
 
     public sealed class RaiseEventOptions
     {
@@ -55,7 +54,7 @@ namespace Photon.Realtime
     {
         public Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName; }
         public int ActorNumber { get; }
-        public string NickName { get; set; }
+        public string NickName { get; }
         public Hashtable CustomProperties { get; } = new Hashtable();
         public bool SetCustomProperties(Hashtable changes) { Properties.Merge(CustomProperties, changes); return true; }
     }
@@ -69,7 +68,7 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient }
+    public enum RpcTarget { All }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class PunRPC : Attribute { }
@@ -94,7 +93,6 @@ namespace Photon.Pun
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            if (target == RpcTarget.Others) return;
             foreach (MonoBehaviour b in GetComponents<MonoBehaviour>())
             {
                 MethodInfo m = b.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
@@ -184,8 +182,7 @@ namespace Photon.Pun
         {
             if (!InRoom) return false;
             int self = LocalPlayer.ActorNumber;
-            IEnumerable<int> to = options.TargetActors ?? (options.Receivers == ReceiverGroup.All ? players.Select(p => p.ActorNumber)
-                : options.Receivers == ReceiverGroup.MasterClient ? new[] { MasterClient.ActorNumber }
+            IEnumerable<int> to = options.TargetActors ?? (options.Receivers == ReceiverGroup.MasterClient ? new[] { MasterClient.ActorNumber }
                 : players.Select(p => p.ActorNumber).Where(a => a != self));
             int[] actors = to.ToArray();
             if (actors.Any(a => a != self))

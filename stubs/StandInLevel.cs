@@ -61,7 +61,7 @@ public static class StandInLevel
     static MapSegment BuildSegment(int s, System.Random rng)
     {
         Vector3 origin = SegmentOrigin(s);
-        var root = new GameObject("Segment_" + s + "_" + (Segment)s);
+        var root = new GameObject("Segment_" + s);
         root.transform.position = origin;
         Box(root, "Ground", new Vector3(0f, -1f, 0f), new Vector3(120f, 2f, 120f));
 

@@ -9,9 +9,9 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms }
+    public enum AnimatorControllerParameterType { Float }
+    public enum AudioRolloffMode { Logarithmic }
 
     public sealed class AnimationClip : Object
     {
@@ -41,12 +41,7 @@ namespace UnityEngine
         public AnimationClip PlayingClip { get; internal set; }
     }
 
-    public sealed class AudioClip : Object
-    {
-        public float length { get; private set; }
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, length = lengthSamples / (float)frequency };
-    }
+    public sealed class AudioClip : Object { }
 
     public sealed class AudioSource : Behaviour
     {
@@ -72,7 +67,7 @@ namespace UnityEngine
         readonly Dictionary<string, GameObject> assets = new Dictionary<string, GameObject>();
 
         // Placeholder format, one line each: "asset PATH", then its parts: "renderer NAME",
-        // "animator CLIP:SECONDS ...", "parameter NAME:TYPE", "audio NAME:SECONDS".
+        // "animator CLIP:SECONDS ...", "parameter NAME:TYPE", "audio NAME".
         public static AssetBundle LoadFromFile(string path)
         {
             if (!File.Exists(path)) return null;
@@ -114,7 +109,7 @@ namespace UnityEngine
                             break;
                         case "audio":
                             AudioSource source = part.AddComponent<AudioSource>();
-                            source.clip = AudioClip.Create(part.name, (int)(Seconds(words[1]) * 44100), 1, 44100, false);
+                            source.clip = new AudioClip { name = part.name };
                             source.loop = true;
                             break;
                     }
@@ -140,7 +135,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Playables
 {
-    public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
+    public enum DirectorUpdateMode { DSPClock, GameTime }
 
     public struct PlayableGraph
     {

@@ -8,7 +8,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -85,8 +85,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
-        public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -170,7 +168,7 @@ namespace UnityEngine
         {
             bool was = BuildingPrefabs;
             BuildingPrefabs = parent != null && parent.gameObject.isPrefab;
-            var copy = new GameObject(parent == null ? source.name + "(Clone)" : source.name) { layer = source.layer, tag = source.tag, active = source.active };
+            var copy = new GameObject(parent == null ? source.name + "(Clone)" : source.name) { tag = source.tag, active = source.active };
             BuildingPrefabs = was;
             map[source] = copy;
             map[source.transform] = copy.transform;
@@ -226,7 +224,7 @@ namespace UnityEngine
         }
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cube }
 
     public class Component : Object
     {
@@ -284,9 +282,7 @@ namespace UnityEngine
 
     public sealed class Coroutine { }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
@@ -299,7 +295,6 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static int frameCount { get; internal set; }
     }
 
     public static class Resources
@@ -323,7 +318,6 @@ namespace UnityEngine
             GameObject.All.Clear();
             Physics.colliders.Clear();
             Time.time = Time.unscaledTime = Time.deltaTime = Time.unscaledDeltaTime = fixedDebt = 0f;
-            Time.frameCount = 0;
             Errors.Clear();
             ScreenText = "";
             GUI.color = Color.white;
@@ -338,7 +332,6 @@ namespace UnityEngine
 
         public static void Step()
         {
-            Time.frameCount++;
             Time.deltaTime = Time.unscaledDeltaTime = FrameSeconds;
             Time.time += FrameSeconds;
             Time.unscaledTime += FrameSeconds;

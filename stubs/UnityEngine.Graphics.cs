@@ -9,26 +9,26 @@ using System.Text.Json;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided }
+    public enum ShadowCastingMode { Off, On }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
+    public enum LightProbeUsage { Off, BlendProbes }
 }
 
 namespace UnityEngine
 {
     using UnityEngine.Rendering;
 
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
-    public enum TextureFormat { RGBA32 = 4 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum LightType { Spot, Directional, Point }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
-    public enum LightShadows { None, Hard, Soft }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight }
-    public enum TextAlignment { Left, Center, Right }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum EventType { MouseDown, Repaint = 7, Layout = 8 }
+    public enum MaterialGlobalIlluminationFlags { None, EmissiveIsBlack }
+    public enum TextureFormat { RGBA32 }
+    public enum FilterMode { Point }
+    public enum TextureWrapMode { Repeat }
+    public enum LightType { Spot, Point }
+    public enum LightRenderMode { Auto, ForcePixel }
+    public enum LightShadows { None, Soft }
+    public enum TextAnchor { UpperLeft, MiddleCenter }
+    public enum TextAlignment { Left, Center }
+    public enum RenderMode { ScreenSpaceOverlay }
+    public enum EventType { MouseDown, Repaint }
 
     public sealed class Shader : Object
     {
@@ -51,9 +51,8 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        Color32[] pixels;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color32[width * height]; }
-        public void SetPixels32(Color32[] colors) { pixels = (Color32[])colors.Clone(); }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
+        public void SetPixels32(Color32[] colors) { }
         public void Apply(bool updateMipmaps) { }
     }
 
@@ -99,7 +98,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -223,7 +221,7 @@ namespace UnityEngine.UI
 {
     public sealed class CanvasScaler : Behaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; }
         public float matchWidthOrHeight { get; set; }
@@ -236,10 +234,10 @@ namespace TMPro
 {
     using UnityEngine;
 
-    public enum TextAlignmentOptions { Left = 257, Center = 514, Right = 516 }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum TextAlignmentOptions { Left, Center }
+    [Flags] public enum FontStyles { Normal, Bold }
     public enum TextWrappingModes { NoWrap, Normal }
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+    public enum TextOverflowModes { Overflow }
 
     public sealed class TMP_FontAsset : Object { }
 

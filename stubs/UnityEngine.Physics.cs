@@ -6,14 +6,13 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public struct RaycastHit
     {
         public Vector3 point, normal;
         public float distance;
         public Collider collider { get; internal set; }
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public abstract class Collider : Component
@@ -64,15 +63,14 @@ namespace UnityEngine
             return b;
         }
 
-        static IEnumerable<Collider> Active(int mask, QueryTriggerInteraction triggers) => colliders.Where(c =>
-            c && c.enabled && c.gameObject.activeInHierarchy && !c.gameObject.isPrefab && (mask & 1 << c.gameObject.layer) != 0 &&
-            (!c.isTrigger || triggers != QueryTriggerInteraction.Ignore));
+        static IEnumerable<Collider> Active(QueryTriggerInteraction triggers) => colliders.Where(c =>
+            c && c.enabled && c.gameObject.activeInHierarchy && !c.gameObject.isPrefab && (!c.isTrigger || triggers != QueryTriggerInteraction.Ignore));
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = ~0, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal)
         {
             Vector3 dir = direction.normalized;
             var hits = new List<RaycastHit>();
-            foreach (Collider c in Active(layerMask, triggers))
+            foreach (Collider c in Active(triggers))
                 if (Intersect(c.bounds, origin, dir, out float distance, out Vector3 normal) && distance <= maxDistance)
                     hits.Add(new RaycastHit { point = origin + dir * distance, normal = normal, distance = distance, collider = c });
             return hits.ToArray();
@@ -88,7 +86,7 @@ namespace UnityEngine
 
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = ~0, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal)
         {
-            foreach (Collider c in Active(layerMask, triggers))
+            foreach (Collider c in Active(triggers))
             {
                 Bounds b = c.bounds;
                 for (int i = 0; i <= 16; i++)

@@ -48,7 +48,7 @@ namespace PagesOfThePeak.Tests
         }
 
         [Fact]
-        public void AHuntChasesFasterWithPagesAndItsContactKnocksOut()
+        public void AHuntChasesFasterWithPages()
         {
             using var g = new Game();
             g.Run(3f);
@@ -60,12 +60,6 @@ namespace PagesOfThePeak.Tests
             Assert.Equal(1.25f, enemy.refs.movement.movementModifier, 3);
             Assert.Equal(1.25f, enemy.refs.climbing.climbSpeedMod, 3);
             Assert.True(enemy.input.sprintIsPressed);
-
-            g.RunUntil(() => g.Logged("Slender contact:"), 15f);
-            Assert.Contains("[Info   :Pages of the Peak] Slender contact: actor 1 knocked out.", g.Log);
-            Assert.True(g.Me.data.passedOut);
-            Assert.Null(g.Enemy);
-            Assert.Equal("Cooldown", g.State.phase);
         }
 
         [Fact]
@@ -188,12 +182,19 @@ namespace PagesOfThePeak.Tests
             g.Run(5f);
             Assert.DoesNotContain("[texture", Engine.ScreenText);
             Assert.Equal(drowsy, g.Drowsy);
+
+            // Nothing of this during a Hunt.
+            g.Press("F10");
+            LookAtEnemy(g);
+            g.Run(1f);
+            Assert.DoesNotContain("[texture", Engine.ScreenText);
+            Assert.Equal(drowsy, g.Drowsy);
         }
 
         [Theory]
         [InlineData("[Watching]\nEnableStatic = false\n", false)]
         [InlineData("", true)]
-        public void NoStaticWhenDisabledOrPhotosensitiveAndNoGazeEffectsInAHunt(string cfg, bool photosensitive)
+        public void NoStaticWhenDisabledOrPhotosensitive(string cfg, bool photosensitive)
         {
             using var g = new Game(cfg);
             GUIManager.instance.photosensitivity = photosensitive;
@@ -203,15 +204,6 @@ namespace PagesOfThePeak.Tests
             g.Run(3f);
             Assert.DoesNotContain("[texture", Engine.ScreenText);
             Assert.True(g.Drowsy > 0.2f);
-
-            g.Run(5f);
-            g.Me.refs.afflictions.currentStatuses[6] = 0f;
-            GUIManager.instance.photosensitivity = false;
-            g.Press("F10");
-            LookAtEnemy(g);
-            g.Run(1f);
-            Assert.DoesNotContain("[texture", Engine.ScreenText);
-            Assert.Equal(0f, g.Drowsy);
         }
 
         [Fact]

@@ -53,9 +53,8 @@ namespace PagesOfThePeak.Tests
         public void Load()
         {
             Manager = new GameObject("BepInEx_Manager");
-            var info = new PluginInfo { Metadata = new BepInPlugin(Plugin.Guid, "Pages of the Peak", Plugin.Version) };
-            Chainloader.PluginInfos[Plugin.Guid] = info;
-            info.Instance = Plugin = Manager.AddComponent<Plugin>();
+            Chainloader.PluginInfos[Plugin.Guid] = new PluginInfo { Metadata = new BepInPlugin(Plugin.Guid, "Pages of the Peak", Plugin.Version) };
+            Plugin = Manager.AddComponent<Plugin>();
         }
 
         public void Unload() => UnityEngine.Object.Destroy(Manager);

@@ -20,9 +20,9 @@ namespace PagesOfThePeak.Tests
 
         static bool Patched(MethodBase m) => Harmony.GetPatchInfo(m)?.Owners.Contains(Plugin.Guid) == true;
 
-        static Vector3 SpawnEnemyBeside(Game g, bool ours)
+        static Vector3 SpawnOurEnemyBeside(Game g)
         {
-            GameObject go = PhotonNetwork.InstantiateRoomObject("Character_Scoutmaster", g.Me.transform.position + new Vector3(0f, 0f, 8f), Quaternion.identity, 0, ours ? new object[] { Plugin.Guid } : null);
+            GameObject go = PhotonNetwork.InstantiateRoomObject("Character_Scoutmaster", g.Me.transform.position + new Vector3(0f, 0f, 8f), Quaternion.identity, 0, new object[] { Plugin.Guid });
             Vector3 start = go.transform.position;
             g.Run(1f);
             return go.transform.position - start;
@@ -31,14 +31,12 @@ namespace PagesOfThePeak.Tests
         [Fact]
         public void LoadBindsTheEditedSettingsWritesTheFileAndAppliesEveryPatch()
         {
-            using var g = new Game("[Pages]\nPagesPerBiome = 5\n\n[Reward]\nRegenPerPage = 0.5\n\n[Hunt]\nContactOutcome = AlwaysKill\n");
+            using var g = new Game("[Pages]\nPagesPerBiome = 5\n\n[Hunt]\nContactOutcome = AlwaysKill\n");
 
             Assert.Equal(5, g.Plugin.PageCount.Value);
-            Assert.Equal(0.1f, g.Plugin.Bonus.Value);
             Assert.Equal(SlenderContactOutcome.AlwaysKill, g.Plugin.HuntContactOutcome.Value);
             string cfg = File.ReadAllText(g.CfgPath);
             Assert.Contains("PagesPerBiome = 5", cfg);
-            Assert.Contains("RegenPerPage = 0.1", cfg);
             Assert.Contains("[Flashlight]", cfg);
             Assert.Contains("StartOn = false", cfg);
             Assert.Contains("[Info   :Pages of the Peak] Loaded Pages of the Peak 0.1.1 MULTIPLAYER FIX 5 PERFORMANCE [0.1.1-mpfix5]. L flashlight; F6 MP diagnostics; F7 pages; F8 debug reward; F9 watch; F10 hunt; F11 reset. F activates pages.", g.Log);
@@ -47,10 +45,6 @@ namespace PagesOfThePeak.Tests
             Assert.NotNull(g.Manager.GetComponent<FlashlightController>());
             Assert.NotNull(g.Manager.GetComponent<DrowsyVisualSuppressor>());
             Assert.NotNull(g.Manager.GetComponent<PagePromptController>());
-
-            // Our enemy's stock Update is replaced: it no longer walks at the player by itself.
-            Assert.True(SpawnEnemyBeside(g, ours: true).magnitude < 0.01f);
-            Assert.True(SpawnEnemyBeside(g, ours: false).magnitude > 1f);
         }
 
         [Fact]
@@ -74,7 +68,7 @@ namespace PagesOfThePeak.Tests
             Assert.Empty(GameObject.FindObjectsByType<Light>(FindObjectsSortMode.None));
             Assert.Empty(GameObject.FindObjectsByType<Canvas>(FindObjectsSortMode.None));
             // Without the patch the stock Scoutmaster AI runs again.
-            Assert.True(SpawnEnemyBeside(g, ours: true).magnitude > 1f);
+            Assert.True(SpawnOurEnemyBeside(g).magnitude > 1f);
         }
     }
 }

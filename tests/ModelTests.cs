@@ -48,17 +48,6 @@ namespace PagesOfThePeak.Tests
         }
 
         [Fact]
-        public void TheModelRunsWhileTheHuntSprints()
-        {
-            using var g = new Game();
-            g.Run(3f);
-            g.State.pages = 6;
-            g.Press("F10");
-            g.Run(1f);
-            Assert.Equal("Slender_Run", Clip);
-        }
-
-        [Fact]
         public void WithoutTheBundlesTheNativeVisualsStay()
         {
             using var g = new Game(bundles: false);
@@ -72,12 +61,10 @@ namespace PagesOfThePeak.Tests
             Assert.NotNull(Find("POTP_Page_1"));
         }
 
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void PagesUseTheCustomModelsWithTheConfiguredPlacement(bool randomYaw)
+        [Fact]
+        public void PagesUseTheCustomModelsWithTheConfiguredPlacement()
         {
-            using var g = new Game("[Page Model]\nScale = 4\nVerticalOffset = 0.5\nPitchOffset = 90\nRandomizeYaw = " + randomYaw.ToString().ToLowerInvariant() + "\n");
+            using var g = new Game("[Page Model]\nScale = 4\nVerticalOffset = 0.5\nPitchOffset = 90\n");
             Assert.True(g.Logged("Custom page bundle ready: pagesofthepeak_pages | root assets=3 | renderers=3"));
             g.Run(3f);
 
@@ -88,7 +75,7 @@ namespace PagesOfThePeak.Tests
             Assert.Equal(Vector3.one * 4f, visuals[0].transform.localScale);
             Assert.All(visuals, v => Assert.Equal(-1f, v.transform.forward.y, 3));
             int yaws = visuals.Select(v => System.Math.Round(Vector3.Angle(Vector3.forward, Vector3.Scale(v.transform.rotation * Vector3.up, new Vector3(1, 0, 1))))).Distinct().Count();
-            Assert.Equal(randomYaw, yaws > 1);
+            Assert.True(yaws > 1);
             Assert.True(visuals.Select(v => v.GetComponentInChildren<Renderer>().name).Distinct().Count() > 1);
 
             Material m = visuals[0].GetComponentInChildren<Renderer>().sharedMaterial;

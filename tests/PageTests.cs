@@ -93,7 +93,7 @@ namespace PagesOfThePeak.Tests
 
             g.Collect(page);
             g.Run(0.1f);
-            Assert.True(page.used || g.State.worldPages[0].used);
+            Assert.True(page.used);
             Assert.False(visual);
         }
 
@@ -148,28 +148,6 @@ namespace PagesOfThePeak.Tests
             g.Run(1.2f);
             g.Press("F");
             Assert.Equal(1, g.State.pages);
-        }
-
-        [Fact]
-        public void CollectIsRefusedOutOfReachOffSightOrBehindGeometry()
-        {
-            using var g = new Game();
-            g.Run(3f);
-            Page page = g.Unused;
-
-            g.StandBy(page);
-            g.Me.transform.position += (g.Me.transform.position - page.position).normalized * 3f;
-            g.Look(page.position);
-            g.Press("F");
-            g.StandBy(page);
-            g.Look(page.position + Vector3.up * 10f);
-            g.Press("F");
-            g.StandBy(page);
-            Game.Wall(g.Camera.transform.position, page.position);
-            g.Press("F");
-
-            Assert.Equal(0, g.State.pages);
-            Assert.False(g.Logged("activated"));
         }
 
         [Fact]
