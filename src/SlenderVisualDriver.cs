@@ -325,7 +325,7 @@ namespace PagesOfThePeak
 
         private void SetMotionMode(MotionMode mode)
         {
-            if (mode == motionMode && Time.time >= attackUntil) return;
+            if (mode == motionMode && currentClip != attackClip) return;
             motionMode = mode;
             if (Time.time < attackUntil) return;
             switch (mode)

@@ -228,6 +228,14 @@ namespace PagesOfThePeak.Tests
             PhotonNetwork.Deliver(Code, StateJson(s), 2);
             g.Run(0.1f);
             Assert.Equal("Slender_Attack", animator.PlayingClip.name);
+
+            // After the attack the model runs on, though its motion stayed Run.
+            for (int i = 0; i < 60; i++)
+            {
+                enemy.position += new Vector3(0f, 0f, -0.1f);
+                g.Run(0f);
+            }
+            Assert.Equal("Slender_Run", animator.PlayingClip.name);
         }
 
         [Fact]

@@ -88,7 +88,7 @@ public sealed class FlashlightController : MonoBehaviour
         spotlight.shadowBias = owner.FlashlightShadowBias.Value;
         spotlight.shadowNormalBias = owner.FlashlightShadowNormalBias.Value;
         spotlight.cullingMask = ~0;
-        spotlight.enabled = false;
+        spotlight.enabled = true;
 
         toggleAudio = root.AddComponent<AudioSource>();
         toggleAudio.playOnAwake = false;

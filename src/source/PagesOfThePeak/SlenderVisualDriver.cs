@@ -57,8 +57,8 @@ public sealed partial class SlenderVisualDriver : MonoBehaviour
         if (hideNativeSourceVisual)
         {
             SetNativeVisualsHidden(true);
-            SetVisualsVisible(true);
         }
+        SetVisualsVisible(true);
 
         float dt = Mathf.Max(Time.deltaTime, 0.0001f);
         float speed = (transform.position - lastPosition).magnitude / dt;
@@ -135,8 +135,14 @@ public sealed partial class SlenderVisualDriver : MonoBehaviour
         if (visualAnimator == null) return false;
         try
         {
-            visualAnimator.SetTrigger(name);
-            return true;
+            // SetTrigger does not throw for a missing parameter.
+            foreach (AnimatorControllerParameter parameter in visualAnimator.parameters)
+            {
+                if (parameter.type != AnimatorControllerParameterType.Trigger || parameter.name != name) continue;
+                visualAnimator.SetTrigger(name);
+                return true;
+            }
+            return false;
         }
         catch
         {

@@ -24,7 +24,7 @@ public sealed partial class World
     private readonly HashSet<int> dirtyPageIds = new();
 
     /// <summary>
-    /// The last state passed to Refresh(). OnLightEnabledChanged uses this to
+    /// The last state with a page list passed to Refresh(). OnLightEnabledChanged uses this to
     /// force a full visibility re-evaluation when the flashlight toggles.
     /// </summary>
     private RunState lastRefreshedState;
@@ -69,7 +69,7 @@ public sealed partial class World
 
     internal void Refresh(RunState state)
     {
-        lastRefreshedState = state;
+        lastRefreshedState = state?.worldPages != null ? state : null;
 
         if (state?.worldPages == null)
         {
@@ -137,8 +137,8 @@ public sealed partial class World
         }
     }
 
-    internal void HideVisuals(RunState state) { owner.Trace("POTP TERMINATION hide visuals worldPages=" + (state != null ? state.worldPages.Count.ToString() : "<null-state>")); foreach (var go in visuals.Values) if (go != null) go.SetActive(false); }
-    internal Page LookingAt(RunState state) { if (state?.worldPages == null || Character.localCharacter == null) return null; Camera camera = Camera.main; if (camera == null) return null; Vector3 origin = camera.transform.position; Vector3 direction = camera.transform.forward.normalized; RaycastHit[] hits = Physics.RaycastAll(origin, direction, 6f, ~0, QueryTriggerInteraction.Collide); System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance)); foreach (RaycastHit hit in hits) { if (hit.transform == null || !IsCurrentViewPageHit(hit.transform)) continue; if (hit.transform.GetComponentInParent<FlashlightLOD>() != null) continue; Page page = state.worldPages.Find(p => p != null && !p.used && p.segment == state.segment && visuals.TryGetValue(p.id, out GameObject go) && go == hit.collider.gameObject); if (page != null) return page; } return null; }
+    internal void HideVisuals(RunState state) { owner.Trace("POTP TERMINATION hide visuals worldPages=" + (state?.worldPages != null ? state.worldPages.Count.ToString() : "<null-state>")); foreach (var go in visuals.Values) if (go != null) go.SetActive(false); }
+    internal Page LookingAt(RunState state) { if (state?.worldPages == null || Character.localCharacter == null) return null; Camera camera = Camera.main; if (camera == null) return null; Vector3 origin = camera.transform.position; Vector3 direction = camera.transform.forward.normalized; RaycastHit[] hits = Physics.RaycastAll(origin, direction, 6f, ~0, QueryTriggerInteraction.Collide); System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance)); foreach (RaycastHit hit in hits) { if (hit.transform == null) continue; if (!IsCurrentViewPageHit(hit.transform)) { if (!hit.collider.isTrigger && hit.transform.GetComponentInParent<Character>() == null && hit.transform.GetComponentInParent<Item>() == null) return null; continue; } if (hit.transform.GetComponentInParent<FlashlightLOD>() != null) continue; Page page = state.worldPages.Find(p => p != null && !p.used && p.segment == state.segment && visuals.TryGetValue(p.id, out GameObject go) && go == hit.collider.gameObject); if (page != null) return page; } return null; }
     internal void Clear() { owner.Trace("POTP TERMINATION clear visuals count=" + visuals.Count.ToString()); foreach (var go in visuals.Values) if (go != null) UnityEngine.Object.Destroy(go); visuals.Clear(); lastBeamExposed.Clear(); dirtyPageIds.Clear(); lastRefreshedState = null; }
     public void Dispose() { Clear(); }
 }
