@@ -16,9 +16,9 @@ public sealed class FlashlightController : MonoBehaviour
     private GameObject root;
     private AudioSource toggleAudio;
     private AudioClip toggleClip;
-    private FieldInfo antiFlashF;
-    private PropertyInfo antiFlashP;
-    private MethodInfo antiFlashMethod;
+    private FieldInfo flashlightLightField;
+    private PropertyInfo flashlightLightProperty;
+    private MethodInfo getFlashlightLightMethod;
     private bool enabledState;
 
     public void Initialize(Plugin plugin) { owner = plugin; }
@@ -216,15 +216,15 @@ public sealed class FlashlightController : MonoBehaviour
         if (local == null || local.refs == null || local.refs.flashlight == null) return null;
         try
         {
-            if (antiFlashF == null)
+            if (flashlightLightField == null)
             {
-                antiFlashF = AccessTools.Field(typeof(CharacterRefs), "flashlightLight");
-                antiFlashP = AccessTools.Property(typeof(CharacterRefs), "flashlightLight");
-                antiFlashMethod = AccessTools.Method(typeof(FlashlightLOD), "GetFlashlightLight");
+                flashlightLightField = AccessTools.Field(typeof(CharacterRefs), "flashlightLight");
+                flashlightLightProperty = AccessTools.Property(typeof(CharacterRefs), "flashlightLight");
+                getFlashlightLightMethod = AccessTools.Method(typeof(FlashlightLOD), "GetFlashlightLight");
             }
-            if (antiFlashF != null) return (Light)antiFlashF.GetValue(local.refs);
-            if (antiFlashP != null) return (Light)antiFlashP.GetValue(local.refs, null);
-            return (Light)antiFlashMethod.Invoke(local.refs.flashlight, null);
+            if (flashlightLightField != null) return (Light)flashlightLightField.GetValue(local.refs);
+            if (flashlightLightProperty != null) return (Light)flashlightLightProperty.GetValue(local.refs, null);
+            return (Light)getFlashlightLightMethod.Invoke(local.refs.flashlight, null);
         }
         catch { return null; }
     }
