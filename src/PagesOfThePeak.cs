@@ -66,7 +66,7 @@ namespace PagesOfThePeak
     internal static class StateWire
     {
         private const int WireVersion = 1;
-        private const int MaxPages = 96;
+        internal const int MaxPages = 96;
         private const int MaxRewards = 32;
 
         public static string Encode(RunState state)

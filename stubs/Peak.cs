@@ -225,7 +225,7 @@ public class Scoutmaster : MonoBehaviour
 
 public class CharacterAfflictions : MonoBehaviour
 {
-    // The mod reaches Drowsy by its number, 6.
+    // Drowsy keeps its number in PEAK, 6.
     public enum STATUSTYPE { Injury, Drowsy = 6 }
     public float[] currentStatuses = new float[7];
 

@@ -447,7 +447,7 @@ public sealed class Plugin : BaseUnityPlugin, IOnEventCallback
         world.Refresh(State);
         if (Time.unscaledTime >= nextPromptProbe)
         {
-            nextPromptProbe = Time.unscaledTime + 0.06666667f;
+            nextPromptProbe = Time.unscaledTime + (1f / 15f);
             pagePrompt?.SetVisible(world.LookingAt(State) != null);
         }
 
@@ -563,7 +563,7 @@ public sealed class Plugin : BaseUnityPlugin, IOnEventCallback
         if (!Alive(Character.localCharacter)) return;
 
         int placed = State.worldPages.Count(p => p.segment == segment);
-        if (placed >= PageCount.Value || State.worldPages.Count >= 96) return;
+        if (placed >= PageCount.Value || State.worldPages.Count >= StateWire.MaxPages) return;
 
         attempts.TryGetValue(segment, out int tries);
         if (tries >= 120) return;
@@ -649,7 +649,7 @@ public sealed class Plugin : BaseUnityPlugin, IOnEventCallback
 
     private bool ApplyStateSnapshot(RunState incoming, string source)
     {
-        if (incoming == null || incoming.worldPages == null || incoming.worldPages.Count > 96 || string.IsNullOrEmpty(incoming.run))
+        if (incoming == null || incoming.worldPages == null || incoming.worldPages.Count > StateWire.MaxPages || string.IsNullOrEmpty(incoming.run))
             return false;
 
         if (State.run == incoming.run && incoming.revision <= State.revision)
@@ -1424,7 +1424,7 @@ public sealed class Plugin : BaseUnityPlugin, IOnEventCallback
                 if (parameters.Length < 2 || !parameters[0].ParameterType.IsEnum || parameters[1].ParameterType != typeof(float)) continue;
 
                 object[] args = new object[parameters.Length];
-                args[0] = Enum.ToObject(parameters[0].ParameterType, 6);
+                args[0] = Enum.ToObject(parameters[0].ParameterType, (int)CharacterAfflictions.STATUSTYPE.Drowsy);
                 args[1] = amount;
                 for (int i = 2; i < parameters.Length; i++)
                 {
@@ -1457,7 +1457,7 @@ public sealed class Plugin : BaseUnityPlugin, IOnEventCallback
                 ParameterInfo[] parameters = method.GetParameters();
                 if (parameters.Length == 1 && parameters[0].ParameterType.IsEnum)
                 {
-                    object status = Enum.ToObject(parameters[0].ParameterType, 6);
+                    object status = Enum.ToObject(parameters[0].ParameterType, (int)CharacterAfflictions.STATUSTYPE.Drowsy);
                     object result = method.Invoke(afflictions, new[] { status });
                     if (result is float value) return value;
                 }
@@ -1806,7 +1806,7 @@ public sealed class Plugin : BaseUnityPlugin, IOnEventCallback
         if (keyboard.f8Key.wasPressedThisFrame)
         {
             int id = State.worldPages.Count + 1;
-            if (id <= 96)
+            if (id <= StateWire.MaxPages)
             {
                 State.worldPages.Add(new Page { id = id, segment = -999, position = Character.localCharacter.Center });
                 State.Collect(id, PhotonNetwork.LocalPlayer.ActorNumber);
