@@ -1,3 +1,4 @@
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -76,8 +77,7 @@ namespace PagesOfThePeak
                 }
                 catch { }
             }
-            TMP_Text[] all = g.GetComponentsInChildren<TMP_Text>(true);
-            return System.Linq.Enumerable.FirstOrDefault(all, t => t && t.font);
+            return g.GetComponentsInChildren<TMP_Text>(true).FirstOrDefault(t => t && t.font);
         }
 
         void TryCopyPeakFont()

@@ -660,7 +660,7 @@ public sealed class Plugin : BaseUnityPlugin, IOnEventCallback
 
         bool newRun = State.run != incoming.run;
         bool newSegment = State.segment != incoming.segment;
-        if (newRun | newSegment)
+        if (newRun || newSegment)
         {
             world.Clear();
             lastRemoteAttackSerial = 0;
@@ -1054,7 +1054,7 @@ public sealed class Plugin : BaseUnityPlugin, IOnEventCallback
             return;
         }
 
-        bool stripReflections = DisableSlenderEnvironmentReflections.Value & blackout;
+        bool stripReflections = DisableSlenderEnvironmentReflections.Value && blackout;
         var converted = new Dictionary<int, Material>();
 
         foreach (Renderer renderer in visual.GetComponentsInChildren<Renderer>(true))
@@ -1679,7 +1679,7 @@ public sealed class Plugin : BaseUnityPlugin, IOnEventCallback
             huntDiagnostic = "distance=" + distance.ToString("0.0") + "m moved=" + moved.ToString("0.0") + "m speed=" + runSpeed.ToString("0.00") + "x climbSpeed=" + climbSpeed.ToString("0.00") + "x sprint=" + self.input.sprintIsPressed + " input=" + self.input.movementInput + " world=" + self.data.worldMovementInput_Grounded + " owner=" + self.photonView.IsMine + " climb=" + self.data.isClimbingAnything;
             Logger.LogInfo("HUNT " + huntDiagnostic);
 
-            if (stuck | heightGap || distance > 35f)
+            if (stuck || heightGap || distance > 35f)
             {
                 if (World.HuntGround(target.Center, out Vector3 recovery))
                 {
