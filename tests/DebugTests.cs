@@ -5,7 +5,7 @@ using Xunit;
 
 namespace PagesOfThePeak.Tests
 {
-    // Jobs 25 and 26: the debug keys and the debug overlay.
+    // The debug keys and the debug overlay.
     public class DebugTests
     {
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace PagesOfThePeak.Tests
 {
-    // Jobs 10 to 14: Watching and Hunt events, contact, our own enemy, gaze and the drowsy effect.
+    // Watching and Hunt events, contact, our own enemy, gaze and the drowsy effect.
     public class EncounterTests
     {
         // A forced Hunt from which the enemy reaches the standing player; the contact line it logs.

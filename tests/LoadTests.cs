@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PagesOfThePeak.Tests
 {
-    // Jobs 1 and 2: the plugin loads and unloads.
+    // The plugin loads and unloads.
     public class LoadTests
     {
         static readonly MethodBase[] Targets =

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PagesOfThePeak.Tests
 {
-    // Jobs 15 to 18: the custom Slender and page models, the flashlight and what its beam reveals.
+    // The custom Slender and page models, the flashlight and what its beam reveals.
     public class ModelTests
     {
         static GameObject Find(string name) => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.gameObject;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PagesOfThePeak.Tests
 {
-    // Jobs 19 to 24: the roster, the host's state, clients, client collects and contacts, resets.
+    // The roster, the host's state, clients, client collects and contacts, resets.
     public class MultiplayerTests
     {
         const byte Code = 179;

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PagesOfThePeak.Tests
 {
-    // Jobs 3 to 9: the curse, page seeding, page visuals, the prompt, collecting and the regen bonus.
+    // The curse, page seeding, page visuals, the prompt, collecting and the regen bonus.
     public class PageTests
     {
         static float RegenOverOneSecond(Game g, Character c)
